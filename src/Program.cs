@@ -120,7 +120,7 @@ namespace Email_Manager_Windows_Service.console
 
                 smtpServer.Credentials = new NetworkCredential(mail.From.Address, "<SMTP_PASSWORD>");
 
-                smtpServer.Host = "smtp-mail.outlook.com";
+                smtpServer.Host = ConfigurationManager.AppSettings["smtp"];
 
                 //Add the TO mail addresses
 
