@@ -19,9 +19,7 @@ namespace Email_Manager_Windows_Service.console
         //job
         static void job()
         {
-            // A missing "chemin" key throws here, before the empty check, and the job stops with
-            // an unhandled exception.
-            String pPath = ConfigurationManager.AppSettings["chemin"].ToString();
+            String pPath = ConfigurationManager.AppSettings["chemin"];
 
             //check si chemin correct
             if (String.IsNullOrEmpty(pPath))
@@ -70,11 +68,7 @@ namespace Email_Manager_Windows_Service.console
 
                 if (SendEmail(emailInfos.To, emailInfos.Title, emailInfos.Content))
                 {
-                    // path.Replace swaps every ".xml" in the full path, including ones in folder
-                    // names, not only the extension. Move throws if the ".archive" name already
-                    // exists, and the catch reports it as an error even though the mail was
-                    // already sent.
-                    System.IO.File.Move(path, path.Replace(".xml", ".archive"));
+                    System.IO.File.Move(path, Path.ChangeExtension(path, ".archive"), true);
                     Console.WriteLine("Mail envoyé '{0}'.", path);
                 }
                 else
@@ -134,13 +128,12 @@ namespace Email_Manager_Windows_Service.console
                     mail.To.Add(new MailAddress(tos[i]));
                 }
 
-                // The configured addresses go into To, not Bcc, so every recipient sees them. A
-                // missing "emails" key throws here and the mail is not sent.
+                // A missing "emails" key throws here and the mail is not sent.
                 String[] cciList = ConfigurationManager.AppSettings["emails"].ToString().Split(';');
 
                 for (int i = 0; i < cciList.Count(); i++)
                 {
-                    mail.To.Add(new MailAddress(cciList[i]));
+                    mail.Bcc.Add(new MailAddress(cciList[i]));
                 }
 
 

@@ -82,7 +82,7 @@ namespace Email_Manager_Windows_Service.console.Tests
         }
 
         [Fact]
-        public void SendsEachRequestAndArchivesIt()
+        public void SendsEachRequestWithCopiesAndArchivesIt()
         {
             string folder = Directory.CreateTempSubdirectory().FullName;
             Request(folder, "a", "alice@mail.example;bob@mail.example", "Bonjour Alice");
@@ -93,10 +93,45 @@ namespace Email_Manager_Windows_Service.console.Tests
             Assert.Equal(2, output.Split("Mail envoyé").Length - 1);
             Assert.Equal(new[] { "a.archive", "b.archive" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
             string[] mails = stub.Take().OrderBy(mail => Header(mail, "Subject")).ToArray();
+            Assert.Equal(new[] { "To: alice@mail.example, bob@mail.example", "To: carol@mail.example" }, mails.Select(mail => Header(mail, "To")));
             Assert.Equal(new[] { "X-RcptTo: alice@mail.example, bob@mail.example, copies@mail.example", "X-RcptTo: carol@mail.example, copies@mail.example" },
                 mails.Select(mail => Header(mail, "X-RcptTo")));
             Assert.Equal("Subject: Bonjour Carol", Header(mails[1], "Subject"));
             Assert.Contains("<p>Bonjour Carol</p>", mails[1]);
+        }
+
+        [Fact]
+        public void ArchivesOverAnOlderArchiveInAFolderNamedXml()
+        {
+            string folder = Directory.CreateTempSubdirectory("envois.xml").FullName;
+            File.WriteAllText(Path.Combine(folder, "c.archive"), "ancien");
+            Request(folder, "c", "dave@mail.example", "Encore");
+
+            string output = Run(folder);
+
+            Assert.Contains("Mail envoyé", output);
+            Assert.Equal(new[] { "c.archive" }, Directory.GetFiles(folder).Select(Path.GetFileName));
+            Assert.Contains("Encore", File.ReadAllText(Path.Combine(folder, "c.archive")));
+            Assert.Single(stub.Take());
+        }
+
+        [Fact]
+        public void ReportsEachOutcome()
+        {
+            Assert.Contains("Chemin vide", Run(null));
+            Assert.Contains("Chemin n'existe pas", Run(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())));
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            Assert.Contains("Pas de fichier trouvé...", Run(folder));
+
+            string broken = Path.Combine(folder, "casse.xml");
+            File.WriteAllText(broken, "pas du xml");
+            string unknown = Request(folder, "inconnu", "pas une adresse", "Perdu");
+            string output = Run(folder);
+
+            Assert.Contains("Erreur sur le fichier  : '" + broken + "'.", output);
+            Assert.Contains("Mail non envoyé '" + unknown + "'.", output);
+            Assert.Equal(2, Directory.GetFiles(folder, "*.xml").Length);
+            Assert.Empty(stub.Take());
         }
     }
 }
