@@ -102,10 +102,10 @@ namespace Email_Manager_Windows_Service.console
             try
             {
 
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress("sender@mail.example");
 
-                SmtpClient smtpServer = new SmtpClient();
+                using SmtpClient smtpServer = new SmtpClient();
 
                 smtpServer.Port = 587;
                 smtpServer.EnableSsl = true;
@@ -119,9 +119,9 @@ namespace Email_Manager_Windows_Service.console
                 //Add the TO mail addresses
 
 
-                string[] tos = to.Split(';');
+                string[] tos = to.Split(';', StringSplitOptions.RemoveEmptyEntries);
 
-                // An empty entry, such as from a trailing ";", makes MailAddress throw, and the
+                // Empty entries, such as from a trailing ";", are skipped; a bad address throws, and the
                 // whole send returns false.
                 for (int i = 0; i < tos.Count(); i++)
                 {
@@ -129,7 +129,7 @@ namespace Email_Manager_Windows_Service.console
                 }
 
                 // A missing "emails" key throws here and the mail is not sent.
-                String[] cciList = ConfigurationManager.AppSettings["emails"].ToString().Split(';');
+                String[] cciList = ConfigurationManager.AppSettings["emails"].ToString().Split(';', StringSplitOptions.RemoveEmptyEntries);
 
                 for (int i = 0; i < cciList.Count(); i++)
                 {
