@@ -129,7 +129,7 @@ namespace Email_Manager_Windows_Service.console
                 }
 
                 // A missing "emails" key throws here and the mail is not sent.
-                String[] cciList = ConfigurationManager.AppSettings["emails"].ToString().Split(';', StringSplitOptions.RemoveEmptyEntries);
+                String[] cciList = ConfigurationManager.AppSettings["emails"].Split(';', StringSplitOptions.RemoveEmptyEntries);
 
                 for (int i = 0; i < cciList.Count(); i++)
                 {
